@@ -46,10 +46,10 @@ class Handler(BaseHTTPRequestHandler):
 
     def create_item(self, sender, envelope):
         for message in envelope.iter(TYPES + 'Message'):
-            recipients = [e.text for e in message.iter(TYPES + 'EmailAddress') if e.text]
-            if not recipients:
+            recipients = [e.text or '' for e in message.iter(TYPES + 'EmailAddress')]
+            if not recipients or '' in recipients:
                 return CREATE_ITEM.format(result='Error', code='ErrorInvalidRecipients',
-                                          text='<m:MessageText>At least one recipient is required.</m:MessageText>')
+                                          text='<m:MessageText>Each recipient needs an address.</m:MessageText>')
             deferred = ''
             for prop in message.iter(TYPES + 'ExtendedProperty'):
                 if int(prop.find(TYPES + 'ExtendedFieldURI').get('PropertyTag'), 0) == DEFERRED_SEND_TIME:
