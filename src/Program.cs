@@ -2,6 +2,7 @@ using LogFileMailer365.Auth;
 using Microsoft.Exchange.WebServices.Data;
 using System;
 using System.Collections.Generic;
+using System.Globalization;
 using System.Text;
 
 namespace LogFileMailer365
@@ -29,6 +30,12 @@ namespace LogFileMailer365
                 FileManager.DeleteLogFiles();
 
                 userData = UserData.GetUserData(args);
+                if (userData == null)
+                {
+                    Console.WriteLine("Press or select Enter...");
+                    Console.Read();
+                    return;
+                }
 
                 ExchangeService service = Service.ConnectToService(userData, new TraceListener() as ITraceListener);
 
@@ -63,7 +70,7 @@ namespace LogFileMailer365
 
             // Delay the delivery of the email message.
             ExtendedPropertyDefinition PidTagDeferredSendTime = new ExtendedPropertyDefinition(16367, MapiPropertyType.SystemTime);
-            String delayedMinutes = DateTime.Now.AddMinutes(1).ToUniversalTime().ToString();
+            String delayedMinutes = DateTime.Now.AddMinutes(1).ToUniversalTime().ToString(CultureInfo.InvariantCulture);
             email.SetExtendedProperty(PidTagDeferredSendTime, delayedMinutes);
 
             // Send one email message per body and save a copy.

@@ -42,7 +42,7 @@ namespace LogFileMailer365.Auth
 
             // If errors type is RemoteCertificateChainErrors then it cannot verify revocation for certificate.
             // So if has any other error then return false.
-            if ((sslPolicyErrors & SslPolicyErrors.RemoteCertificateChainErrors) != 0)
+            if (sslPolicyErrors == SslPolicyErrors.RemoteCertificateChainErrors)
             {
                 if (chain != null && chain.ChainStatus != null)
                 {

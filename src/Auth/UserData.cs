@@ -103,6 +103,7 @@ namespace LogFileMailer365.Auth
             catch (Exception ex)
             {
                 Console.WriteLine(ex.Message);
+                userData = null;
             }
         }
 
@@ -135,6 +136,7 @@ namespace LogFileMailer365.Auth
             catch (Exception ex)
             {
                 Console.WriteLine(ex.Message);
+                userData = null;
             }
         }
 

@@ -1,6 +1,7 @@
 // A small replacement of the EWS client library: only the members that src/ uses.
 using System;
 using System.Collections.Generic;
+using System.Globalization;
 using System.Linq;
 using System.Net;
 using System.Xml;
@@ -64,7 +65,7 @@ namespace Microsoft.Exchange.WebServices.Data
                     new XElement(Types + "ExtendedFieldURI",
                         new XAttribute("PropertyTag", "0x" + p.Key.Tag.ToString("x")),
                         new XAttribute("PropertyType", p.Key.MapiType)),
-                    new XElement(Types + "Value", XmlConvert.ToString(Convert.ToDateTime(p.Value), XmlDateTimeSerializationMode.RoundtripKind)))),
+                    new XElement(Types + "Value", XmlConvert.ToString(Convert.ToDateTime(p.Value, CultureInfo.InvariantCulture), XmlDateTimeSerializationMode.RoundtripKind)))),
                 new XElement(Types + "ToRecipients", ToRecipients.Select(r =>
                     new XElement(Types + "Mailbox", new XElement(Types + "EmailAddress", r)))));
 

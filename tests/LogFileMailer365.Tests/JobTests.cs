@@ -3,6 +3,8 @@ using System.Collections.Generic;
 using System.Diagnostics;
 using System.IO;
 using System.Linq;
+using System.Net;
+using System.Net.Security;
 using System.Net.Sockets;
 using System.Threading;
 using System.Xml.Linq;
@@ -86,6 +88,7 @@ namespace LogFileMailer365.Tests
             };
             start.EnvironmentVariables["HOME"] = home;
             start.EnvironmentVariables["MONO_IOMAP"] = "all";
+            start.EnvironmentVariables["LC_ALL"] = "en_GB.UTF-8"; // day-first dates, as on many users' machines
             start.EnvironmentVariables.Remove("XDG_CONFIG_HOME");
             start.EnvironmentVariables.Remove("XDG_DATA_HOME");
             using (Process program = Process.Start(start))
@@ -135,13 +138,12 @@ namespace LogFileMailer365.Tests
             Assert.Contains("<EMailAddress>six@localhost</EMailAddress>", File.ReadAllText(Path.Combine(LogDirectory, "AutodiscoverRequest.log")));
         }
 
-        [Fact]
-        public void NoArgumentsTakeTheSettingsFile()
+        private void WriteSettings(string maxLinesLength)
         {
             Dictionary<string, string> values = new Dictionary<string, string>
             {
                 { "RecipientsUrls", "settings-a@localhost" }, { "FilePath", LogFile(4) }, { "Subject", "From settings" },
-                { "UserUri", "settings@localhost" }, { "UserPassword", "secret" }, { "MaxLinesLength", "2" }
+                { "UserUri", "settings@localhost" }, { "UserPassword", "secret" }, { "MaxLinesLength", maxLinesLength }
             };
             XDocument settings = XDocument.Load(Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "LogFileMailer365.exe.config"));
             foreach (XElement setting in settings.Descendants("add"))
@@ -149,6 +151,12 @@ namespace LogFileMailer365.Tests
                 setting.SetAttributeValue("value", values[(string)setting.Attribute("key")]);
             }
             settings.Save(Path.Combine(Directory.CreateDirectory(Path.Combine(home, ".config", "LogFileMailer365")).FullName, "LogFileMailer365.exe.config"));
+        }
+
+        [Fact]
+        public void NoArgumentsTakeTheSettingsFile()
+        {
+            WriteSettings("2");
 
             Run();
 
@@ -156,6 +164,27 @@ namespace LogFileMailer365.Tests
             Assert.Equal(2, messages.Length);
             Assert.StartsWith("From: settings@localhost\nTo: settings-a@localhost\nSubject: From settings\n", messages[1]);
             Assert.EndsWith("\n\nline3\nline4\n", messages[1]);
+        }
+
+        [Fact]
+        public void UserDataThatCannotBeReadStopsBeforeSending()
+        {
+            WriteSettings("two");
+
+            foreach (string output in new[] { Run(), Run("bad@localhost", LogFile(3), "Subject", "bad-sender@localhost", "secret", "two") })
+            {
+                Assert.DoesNotContain("Sending...", output);
+                Assert.Contains("Press or select Enter...", output);
+            }
+        }
+
+        [Fact]
+        public void ACertificateWithChainAndNameErrorsIsRefused()
+        {
+            Auth.CertificateCallback.Initialize();
+
+            Assert.False(ServicePointManager.ServerCertificateValidationCallback(this, null, null,
+                SslPolicyErrors.RemoteCertificateChainErrors | SslPolicyErrors.RemoteCertificateNameMismatch));
         }
 
         [Fact]
