@@ -37,7 +37,7 @@ namespace LogFileMailer365
                     return;
                 }
 
-                ExchangeService service = Service.ConnectToService(userData, new TraceListener() as ITraceListener);
+                ExchangeService service = Service.ConnectToService(userData, new TraceListener());
 
                 Console.WriteLine("Sending...");
 
