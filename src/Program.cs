@@ -70,8 +70,8 @@ namespace LogFileMailer365
 
             // Delay the delivery of the email message.
             ExtendedPropertyDefinition PidTagDeferredSendTime = new ExtendedPropertyDefinition(16367, MapiPropertyType.SystemTime);
-            String delayedMinutes = DateTime.Now.AddMinutes(1).ToUniversalTime().ToString(CultureInfo.InvariantCulture);
-            email.SetExtendedProperty(PidTagDeferredSendTime, delayedMinutes);
+            String deferredSendTime = DateTime.Now.AddMinutes(1).ToUniversalTime().ToString(CultureInfo.InvariantCulture);
+            email.SetExtendedProperty(PidTagDeferredSendTime, deferredSendTime);
 
             // Send one email message per body and save a copy.
             List<StringBuilder> mailBodies = FileManager.GetMailBody(userData.FilePath, userData.MaxLinesLength);
