@@ -122,8 +122,7 @@ namespace LogFileMailer365.Auth
 
                 SecureString secString = new SecureString();
 
-                string s = GetAppSettingsValue("UserPassword");
-                foreach (char c in s)
+                foreach (char c in GetAppSettingsValue("UserPassword"))
                 {
                     secString.AppendChar(c);
                 }
