@@ -134,7 +134,7 @@ namespace LogFileMailer365
                 file = File.Exists(filePath) ? new FileStream(filePath, FileMode.Append)
                     : new FileStream(filePath, FileMode.OpenOrCreate);
 
-                using (StreamWriter writter = writer = new StreamWriter(file))
+                using (writer = new StreamWriter(file))
                 {
                     try
                     {
